@@ -10,7 +10,7 @@ namespace Definer
 {
     public class DatFile
     {
-        private string _strCurrentFileName = "New";
+        private string _strCurrentFileName = "";
         private bool _bSaved = true;
         public string LastLoadedAtlasFileLocation { get; set; } = "";
 
@@ -33,7 +33,7 @@ namespace Definer
             _objPrefsFile.LoadUserPrefs();
         }
 
-        private void _btnSaveAll_Click(object sender, EventArgs e)
+        public void _btnSaveAll_Click(object sender, EventArgs e)
         {
             SaveAll(false);
         }
@@ -59,8 +59,7 @@ namespace Definer
 
         string GetSaveFileName(bool bForcePrompt)
         {
-            // Starts as "New", which is not empty, so the first plain save writes to a file named
-            // New in the working directory unless a prompt is forced.
+            // Starts empty, so the first plain save of a new document prompts for a name.
             if (string.IsNullOrEmpty(_strCurrentFileName)||(bForcePrompt))
             {
                 // A cancelled dialog stores "" as the current name, so the next non-forced save
@@ -158,12 +157,17 @@ namespace Definer
 
         public void LoadFilePath(string file)
         {
-            // Clears the views first, so even an empty path leaves the editor empty and the prefs
-            // are still saved below.
-            _objMainForm.ClearEverything();
+            // Reset before each parse, so a parse that threw part way through does not leave a
+            // half-built tileset, sprite or object to trip the null checks of this load.
+            _curSpriteLoading = null;
+            _curTilesetLoading = null;
+            _curObjLoading = null;
 
+            // An empty path (a cancelled dialog) leaves the editor as it is; the prefs are still
+            // saved below.
             if (file != "")
             {
+                _objMainForm.ClearEverything();
                 List<string> lstTokens = new List<string>();
                 string curtoken = "";
                 _strCurrentFileName = file;
@@ -172,7 +176,7 @@ namespace Definer
                 Boolean bInsideQuote = false;
                 // The loop consumes one character per pass, so a token ends at an unquoted space
                 // or newline and a line is handed to ProcessReadLine only when its '\n' is
-                // reached; a last line with no trailing newline is never processed.
+                // reached; a last line with no trailing newline is handed on after the loop.
                 for (/*H is already set to entire file*/; h.Length > 0; h = h.Substring(1))
                 {
                     char c = h[0];
@@ -191,13 +195,12 @@ namespace Definer
                     }
                     else if (c == '#')
                     {//skip the rest of the line
-                        // Stops on the '\n' without consuming it, so the next pass sees that
-                        // newline and still ends the line, flushing the tokens read before the
+                        // Stops just before the '\n', so the loop's step leaves it for the next
+                        // pass, which still ends the line, flushing the tokens read before the
                         // '#'.
-                        while (c != '\n' && h.Length > 1)
+                        while (h.Length > 1 && h[1] != '\n')
                         {
                             h = h.Substring(1);
-                            c = h[0];
                         }
                         // Clears only the partial token, so a comment that follows real tokens
                         // still ends that line normally, but a line that is only a comment still
@@ -233,12 +236,12 @@ namespace Definer
                         curtoken += c.ToString();
                     }
                 }
+                if (curtoken != "" || lstTokens.Count > 0)
+                {
+                    lstTokens.Add(curtoken);
+                    ProcessReadLine(lstTokens);
+                }
             }
-            // Reset so a parse that threw part way through does not leave a half-built tileset,
-            // sprite or object to trip the null checks of the next load.
-            _curSpriteLoading = null;
-            _curTilesetLoading = null;
-            _curObjLoading = null;
             _objMainForm.RefreshAllViews();
             _objPrefsFile.SaveUserPrefs();
         }
@@ -298,8 +301,8 @@ namespace Definer
                 sb.Append("OBE\n"); // end this object
             }
 
-            // Counts up once per save, including saves whose file write then fails, and is
-            // restored from CFREV on load.
+            // Counts up once per save, including saves whose file write then fails, and goes on
+            // from one past the CFREV read on load.
             _iRevisionNumber += 1;
         }
 
@@ -323,7 +326,7 @@ namespace Definer
                 int tmp;
                 if (int.TryParse(tokens[1], out tmp))
                 {
-                    _iRevisionNumber = tmp;
+                    _iRevisionNumber = tmp + 1;
                 }
             }
             else if(lcmp("CFBAK",tokens[0]))
