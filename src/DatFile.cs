@@ -261,7 +261,8 @@ namespace Definer
         }
         /// <summary>
         /// The order written here is the order ProcessReadLine expects: settings first, then each
-        /// TSB..TSE with SPRB..SPRE blocks inside, then OBB..OBE objects.
+        /// TSB..TSE with SPRB..SPRE blocks inside, the global SPRB..SPRE blocks, then OBB..OBE
+        /// objects.
         /// </summary>
         void WriteAllSprites(StringBuilder sb)
         {
@@ -290,6 +291,17 @@ namespace Definer
                     sb.Append("SPRE\n");//sprite done
                 }
                 sb.Append("TSE\n");//tileset done
+            }
+            // The global tileset's sprites go outside any TSB, where the reader puts them back.
+            foreach(Sprite sp in _objMainForm.GetGlobalTileset().Sprites)
+            {
+                sb.Append("SPRB \""+ sp.Name + "\"\n");
+                sb.Append("SPLP \""+sp.Loop.ToString()+"\"\n");
+                foreach(Frame f in sp.Frames)
+                {
+                    sb.Append("FRA " + f.Row + " " + f.Col + " " + f.Delay + " "+ f.BlockL.ToString() + " " + f.BlockR.ToString() + " " + f.BlockB.ToString() + " " + f.BlockT.ToString() +"\n");
+                }
+                sb.Append("SPRE\n");//sprite done
             }
             foreach(GbObj obj in _objMainForm.GetObjects())
             {
@@ -433,6 +445,11 @@ namespace Definer
                 }
                 _curTilesetLoading.Sprites.Add(_curSpriteLoading);
                 _curSpriteLoading = null;
+                // The global tileset is only borrowed for one sprite, so a TSB may follow it.
+                if (_curTilesetLoading == _objMainForm.GetGlobalTileset())
+                {
+                    _curTilesetLoading = null;
+                }
             }
             else if (lcmp("FRA", tokens[0]))
             {

@@ -53,9 +53,8 @@ public class DatFileTests
     }
 
     private const string Everything = "# hand written\nCFVR 1.0\nCFREV 5\nCFBAK True\nCFBAKL \"Bak\"\nCFSHUSED True\n" +
-        "SPRW 32 # cell width\nSPRH 16\nCFATLF \"\"\nTSB \"walls\"\nSPRB \"torch\"\nSPLP \"True\"\n" +
+        "SPRW 32 # cell width\nSPRH 16\nCFATLF \"\"\nSPRB \"glob\"\nFRA 0 0 50\nSPRE\nTSB \"walls\"\nSPRB \"torch\"\nSPLP \"True\"\n" +
         "FRA 1 2 300 True False True False\nFRA 0 1 100\nFRA 3 4\nSPRE\nTSE\nTSB \"floors\"\nTSE\n" +
-        "SPRB \"glob\"\nFRA 0 0 50\nSPRE\n" +
         "OBB\nOBPR \"hp\" System.Int32 \"10\" Int\nOBPR \"speed\" System.Single \"1.5\" Float\nOBE\n" +
         "OBB\nOBPR \"solid\" System.Boolean \"True\" Bool\nOBPR \"name\" System.String \"big door\" String\nOBE";
 
@@ -108,6 +107,7 @@ public class DatFileTests
         Assert.Equal(frames.Select(f => new { f.Row, f.Col, f.Delay, f.BlockL, f.BlockR, f.BlockB, f.BlockT }),
             framesAgain.Select(f => new { f.Row, f.Col, f.Delay, f.BlockL, f.BlockR, f.BlockB, f.BlockT }));
         Assert.Equal(new[] { "walls", "floors" }, formAgain.GetTilesets().Select(ts => ts.Name));
+        Assert.Equal(50, formAgain.GetGlobalTileset().Sprites.Single().Frames.Single().Delay);
         Assert.Equal(new object[] { 10, 1.5f, true, "big door" }, formAgain.GetObjects().SelectMany(o => o.Props).Select(p => p.Value));
         Assert.Equal(new[] { "Int", "Float", "Bool", "String" }, formAgain.GetObjects().SelectMany(o => o.Props).Select(p => p.Type.ToString()));
     }
