@@ -463,12 +463,12 @@ namespace Definer
                 }
 
                 Frame f = new Frame();
-                int frameNum,rowNum,delayNum;
+                int colNum,rowNum,delayNum;
                 bool b = false;
                 // Written as "FRA row col", so tokens[1] is the row and tokens[2] the column.
-                if (int.TryParse(tokens[2], out frameNum))
+                if (int.TryParse(tokens[2], out colNum))
                 {
-                    f.Col = frameNum;
+                    f.Col = colNum;
                 }
                 if (int.TryParse(tokens[1], out rowNum))
                 {
