@@ -172,14 +172,14 @@ namespace Definer
                 string curtoken = "";
                 _strCurrentFileName = file;
 
-                string h = File.ReadAllText(file);
+                string strRest = File.ReadAllText(file);
                 Boolean bInsideQuote = false;
                 // The loop consumes one character per pass, so a token ends at an unquoted space
                 // or newline and a line is handed to ProcessReadLine only when its '\n' is
                 // reached; a last line with no trailing newline is handed on after the loop.
-                for (/*H is already set to entire file*/; h.Length > 0; h = h.Substring(1))
+                for (/*strRest is already set to entire file*/; strRest.Length > 0; strRest = strRest.Substring(1))
                 {
-                    char c = h[0];
+                    char c = strRest[0];
                     // A quote toggles quoted mode and is dropped, so "a b" becomes one token a b;
                     // spaces, '#' and newlines inside quotes stay in the token.
                     if (c == '\"')
@@ -198,9 +198,9 @@ namespace Definer
                         // Stops just before the '\n', so the loop's step leaves it for the next
                         // pass, which still ends the line, flushing the tokens read before the
                         // '#'.
-                        while (h.Length > 1 && h[1] != '\n')
+                        while (strRest.Length > 1 && strRest[1] != '\n')
                         {
-                            h = h.Substring(1);
+                            strRest = strRest.Substring(1);
                         }
                         // Clears only the partial token, so a comment that follows real tokens
                         // still ends that line normally, but a line that is only a comment still
@@ -335,10 +335,10 @@ namespace Definer
             }
             else if (lcmp("CFREV", tokens[0]))
             {
-                int tmp;
-                if (int.TryParse(tokens[1], out tmp))
+                int iRevision;
+                if (int.TryParse(tokens[1], out iRevision))
                 {
-                    _iRevisionNumber = tmp + 1;
+                    _iRevisionNumber = iRevision + 1;
                 }
             }
             else if(lcmp("CFBAK",tokens[0]))
