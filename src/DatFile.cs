@@ -272,7 +272,7 @@ namespace Definer
             sb.Append("CFVR "+_objMainForm.GetProgramVersion() +" \n");
             sb.Append("CFREV " + _iRevisionNumber + "\n");
             sb.Append("CFBAK " + _objMainForm.Settings.AlwaysSaveBackup.ToString() + "\n");
-            sb.Append("CFBAKL \"" + _objMainForm.Settings.BackupLocation.ToString() + "\"\n");
+            sb.Append("CFBAKL \"" + _objMainForm.Settings.BackupLocation + "\"\n");
             sb.Append("CFSHUSED " + _objMainForm.GetShowUsed().Checked.ToString() + "\n");
             sb.Append("SPRW " + (int)_objMainForm.GetNudSpriteWidth().Value + "\n");
             sb.Append("SPRH " + (int)_objMainForm.GetNudSpriteHeight().Value + "\n");
