@@ -277,9 +277,14 @@ namespace Definer
             sb.Append("SPRW " + (int)_objMainForm.GetNudSpriteWidth().Value + "\n");
             sb.Append("SPRH " + (int)_objMainForm.GetNudSpriteHeight().Value + "\n");
             sb.Append("CFATLF \"" + LastLoadedAtlasFileLocation + "\"\n");
-            foreach(Tileset ts in _objMainForm.GetTilesets())
+            foreach(Tileset ts in _objMainForm.GetTilesets().Concat(new Tileset[] { _objMainForm.GetGlobalTileset() }))
             {
-                sb.Append("TSB \"" + ts.Name+ "\"\n");
+                // The global tileset's sprites go outside any TSB, where the reader puts them back.
+                bool bInTileset = ts != _objMainForm.GetGlobalTileset();
+                if (bInTileset)
+                {
+                    sb.Append("TSB \"" + ts.Name+ "\"\n");
+                }
                 foreach(Sprite sp in ts.Sprites)
                 {
                     sb.Append("SPRB \""+ sp.Name + "\"\n");
@@ -290,18 +295,10 @@ namespace Definer
                     }
                     sb.Append("SPRE\n");//sprite done
                 }
-                sb.Append("TSE\n");//tileset done
-            }
-            // The global tileset's sprites go outside any TSB, where the reader puts them back.
-            foreach(Sprite sp in _objMainForm.GetGlobalTileset().Sprites)
-            {
-                sb.Append("SPRB \""+ sp.Name + "\"\n");
-                sb.Append("SPLP \""+sp.Loop.ToString()+"\"\n");
-                foreach(Frame f in sp.Frames)
+                if (bInTileset)
                 {
-                    sb.Append("FRA " + f.Row + " " + f.Col + " " + f.Delay + " "+ f.BlockL.ToString() + " " + f.BlockR.ToString() + " " + f.BlockB.ToString() + " " + f.BlockT.ToString() +"\n");
+                    sb.Append("TSE\n");//tileset done
                 }
-                sb.Append("SPRE\n");//sprite done
             }
             foreach(GbObj obj in _objMainForm.GetObjects())
             {
